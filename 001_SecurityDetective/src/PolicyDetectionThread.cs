@@ -335,7 +335,7 @@ namespace SecurityDetective
                 // 300000 ms, or five minutes, is the limit for each command.
                 output = RunCommand("secedit.exe", "/export /cfg \"" + DataCollection.workdir + "\\secedit.txt\"", timeout, ref stdErr);
                 if (_timedOut) log.Write("Timed out running secedit.", 0, true, true);
-                if (stdErr == "") seceditOutput = SafeFileRead("secedit.txt");
+                if (stdErr == "") seceditOutput = SafeFileRead(DataCollection.workdir + "\\secedit.txt");
                 else log.Write(stdErr, 0, true, true);
 
                 log.Write("Running getPolicies...", 0, true, true);
