@@ -47,58 +47,21 @@ namespace WUApiLib
         }
     }
 
-    public class UpdateCollection
+    public class UpdateCollection : List<IUpdate>
     {
-        private readonly List<IUpdate> _updates;
-
-        internal UpdateCollection(List<IUpdate> updates)
-        {
-            _updates = updates;
-        }
-
-        public int Count
-        {
-            get { return _updates.Count; }
-        }
-
-        public IUpdate this[int index]
-        {
-            get { return _updates[index]; }
-        }
     }
 
-    public class StringCollection
+    public class StringCollection : List<string>
     {
-        private readonly List<string> _items;
-
-        internal StringCollection(List<string> items)
-        {
-            _items = items;
-        }
-
-        public int Count
-        {
-            get { return _items.Count; }
-        }
-
-        public string this[int index]
-        {
-            get { return _items[index]; }
-        }
     }
 
     internal class UpdateSearcher : IUpdateSearcher
     {
-        // WU_E_NO_SERVICE and WU_E_INVALID_CRITERIA
+        // WU_E_NO_SERVICE
         private const int NoService = unchecked((int)0x80240001);
-        private const int InvalidCriteria = unchecked((int)0x80240032);
 
         public ISearchResult Search(string criteria)
         {
-            if (criteria == null)
-            {
-                throw new COMException("Invalid search criteria.", InvalidCriteria);
-            }
             Match term = Regex.Match(criteria, @"IsInstalled\s*=\s*(\d+)", RegexOptions.IgnoreCase);
             string file = HostDir.Get("updates.xml");
             if (file == null || !File.Exists(file))
@@ -107,7 +70,7 @@ namespace WUApiLib
             }
             XmlDocument doc = new XmlDocument();
             doc.Load(file);
-            List<IUpdate> updates = new List<IUpdate>();
+            UpdateCollection updates = new UpdateCollection();
             foreach (XmlElement element in doc.SelectNodes("/Updates/Update"))
             {
                 bool installed = Text(element, "IsInstalled") == "1" || Text(element, "IsInstalled").ToLowerInvariant() == "true";
@@ -115,14 +78,14 @@ namespace WUApiLib
                 {
                     continue;
                 }
-                List<string> kbs = new List<string>();
+                StringCollection kbs = new StringCollection();
                 foreach (XmlNode kb in element.SelectNodes("KBArticleID"))
                 {
                     kbs.Add(kb.InnerText.Trim());
                 }
-                updates.Add(new Update(Text(element, "Title"), Text(element, "MsrcSeverity"), new StringCollection(kbs)));
+                updates.Add(new Update(Text(element, "Title"), Text(element, "MsrcSeverity"), kbs));
             }
-            return new SearchResult(new UpdateCollection(updates));
+            return new SearchResult(updates);
         }
 
         private static string Text(XmlElement element, string name)
