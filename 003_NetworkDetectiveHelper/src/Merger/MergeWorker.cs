@@ -209,6 +209,18 @@ namespace NetworkDetectiveHelper.Merger
             string error = "";
             try
             {
+                if (mergeDomain == "-1")
+                {
+                    _domainId = -1;
+                }
+                else
+                {
+                    string msg = MergeHelper.UpsertDomain(_ndfDb, mergeDomain, ref _domainId);
+                    if (!msg.Contains("created") && !msg.Contains("already"))
+                    {
+                        error = "Failed to create domain.";
+                    }
+                }
             }
             catch (Exception e)
             {
@@ -525,7 +537,7 @@ namespace NetworkDetectiveHelper.Merger
         protected virtual void UpdateComputerSecondaryTables(int computerId)
         {
             List<string> tableNames = new List<string>();
-            _ndfDb.GetTableNamesWithColumnName(ref tableNames, "computerId");
+            _cdfDb.GetTableNamesWithColumnName(ref tableNames, "computerId");
             foreach (string tableCdf in tableNames)
             {
                 if (tableCdf.StartsWith("pan") || tableCdf.StartsWith("anti") || tableCdf.StartsWith("share"))
@@ -1422,7 +1434,7 @@ namespace NetworkDetectiveHelper.Merger
                     Dictionary<string, string> fields = new Dictionary<string, string>();
                     fields.Add("domainId", $"{_domainId}");
                     fields.Add("scanRecordId", "-1");
-                    fields.Add("name", cdfComputerName);
+                    fields.Add("name", _macComputer.software.computerName);
 
                     string err = _ndfDb.InsertRow("computers", fields, ref rowsAffected);
                     if (err != "")
