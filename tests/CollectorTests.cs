@@ -46,7 +46,7 @@ namespace Tests
             return dir;
         }
 
-        // Waits until the server says it listens on every port (or gave up on one).
+        // Waits until the server says it listens on every port, or 10 s when it could not bind one.
         public static Process StartPortServer(params string[] ports)
         {
             Process p = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "PortTestServer.dll") + " " + String.Join(" ", ports))
@@ -56,7 +56,7 @@ namespace Tests
             });
             p.ErrorDataReceived += (s, e) => { };
             p.BeginErrorReadLine();
-            for (int i = 0; i < ports.Length; i++) p.StandardOutput.ReadLine();
+            System.Threading.Tasks.Task.Run(() => { for (int i = 0; i < ports.Length; i++) p.StandardOutput.ReadLine(); }).Wait(10000);
             return p;
         }
 
