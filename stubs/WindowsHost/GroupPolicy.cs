@@ -4,7 +4,6 @@
  * report. Without that folder the machine is in no domain, and GPDomain's constructor throws.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using WindowsHost;
@@ -35,40 +34,19 @@ namespace Microsoft.GroupPolicy
 
         public GpoCollection GetAllGpos()
         {
-            List<Gpo> gpos = new List<Gpo>();
+            GpoCollection gpos = new GpoCollection();
             List<string> files = new List<string>(Directory.GetFiles(_folder, "*.html"));
             files.Sort(StringComparer.Ordinal);
             foreach (string file in files)
             {
                 gpos.Add(new Gpo(file));
             }
-            return new GpoCollection(gpos);
+            return gpos;
         }
     }
 
-    public class GpoCollection : IEnumerable<Gpo>
+    public class GpoCollection : List<Gpo>
     {
-        private readonly List<Gpo> _gpos;
-
-        internal GpoCollection(List<Gpo> gpos)
-        {
-            _gpos = gpos;
-        }
-
-        public int Count
-        {
-            get { return _gpos.Count; }
-        }
-
-        public IEnumerator<Gpo> GetEnumerator()
-        {
-            return _gpos.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
     }
 
     public class Gpo

@@ -4,7 +4,6 @@
  * machine lacks, so these are types with the members PolicyDetectionThread.cs names and nothing
  * behind them: creating the console fails as a COM class that is not registered would.
  */
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -35,155 +34,60 @@ namespace MMC20
             throw new COMException("Class not registered: MMC20.Application", unchecked((int)0x80040154));
         }
 
-        public Document Document
-        {
-            get { throw new NotSupportedException(); }
-        }
+        public Document Document { get; }
 
-        public void Load(string filename)
-        {
-            throw new NotSupportedException();
-        }
+        public void Load(string filename) { }
 
-        public void Quit()
-        {
-            throw new NotSupportedException();
-        }
+        public void Quit() { }
     }
 
     public class Document
     {
-        internal Document()
-        {
-        }
+        public DocumentMode Mode { get; set; }
 
-        public DocumentMode Mode
-        {
-            get { throw new NotSupportedException(); }
-            set { throw new NotSupportedException(); }
-        }
+        public ScopeNamespace ScopeNamespace { get; }
 
-        public ScopeNamespace ScopeNamespace
-        {
-            get { throw new NotSupportedException(); }
-        }
-
-        public Views Views
-        {
-            get { throw new NotSupportedException(); }
-        }
+        public List<View> Views { get; }
     }
 
     public class ScopeNamespace
     {
-        internal ScopeNamespace()
-        {
-        }
-
         public Node GetParent(Node node)
         {
-            throw new NotSupportedException();
+            return null;
         }
 
-        public void Expand(Node node)
-        {
-            throw new NotSupportedException();
-        }
+        public void Expand(Node node) { }
     }
 
     public class Node
     {
-        internal Node()
-        {
-        }
-
-        public string Name
-        {
-            get { throw new NotSupportedException(); }
-        }
-    }
-
-    public class Views : IEnumerable<View>
-    {
-        internal Views()
-        {
-        }
-
-        public IEnumerator<View> GetEnumerator()
-        {
-            throw new NotSupportedException();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
+        public string Name { get; }
     }
 
     public class View
     {
-        internal View()
-        {
-        }
+        public Node ActiveScopeNode { get; set; }
 
-        public Node ActiveScopeNode
-        {
-            get { throw new NotSupportedException(); }
-            set { throw new NotSupportedException(); }
-        }
+        public List<Node> ListItems { get; }
 
-        public IEnumerable<Node> ListItems
-        {
-            get { throw new NotSupportedException(); }
-        }
+        public ContextMenu SelectionContextMenu { get; }
 
-        public ContextMenu SelectionContextMenu
-        {
-            get { throw new NotSupportedException(); }
-        }
+        public string Memento { get; }
 
-        public string Memento
-        {
-            get { throw new NotSupportedException(); }
-        }
+        public void Select(Node node) { }
 
-        public void Select(Node node)
-        {
-            throw new NotSupportedException();
-        }
-
-        public void ExportList(string file, ExportListOptions exportoptions)
-        {
-            throw new NotSupportedException();
-        }
+        public void ExportList(string file, ExportListOptions exportoptions) { }
     }
 
-    public class ContextMenu : IEnumerable
+    public class ContextMenu : List<MenuItem>
     {
-        internal ContextMenu()
-        {
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            throw new NotSupportedException();
-        }
     }
 
     public class MenuItem
     {
-        internal MenuItem()
-        {
-        }
+        public string Path { get; }
 
-        public string Path
-        {
-            get { throw new NotSupportedException(); }
-        }
-
-        public void Execute()
-        {
-            throw new NotSupportedException();
-        }
+        public void Execute() { }
     }
 }
