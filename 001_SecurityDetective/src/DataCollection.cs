@@ -1,8 +1,8 @@
 /*
  * Settings shared by every collector of one run: the output folder (workdir), the program's own
  * folder (cwd), the server that answers the outbound port test, the scanner's site key and scan
- * id, and the connection parameters of the logon events database. CollectionManager sets them from
- * the command line before any collector starts.
+ * id, and the connection parameters of the logon events database. CollectionManager.SetCommonGlobals
+ * sets the folders and the server from the command line before any collector starts.
  */
 using System;
 using System.Threading;
@@ -11,8 +11,8 @@ namespace SecurityDetective
 {
     public static class DataCollection
     {
-        public static string workdir = Environment.CurrentDirectory;
-        public static string cwd = AppContext.BaseDirectory;
+        public static string workdir = "";
+        public static string cwd = "";
         public static string externalServer = "localhost";
         public static string abdsSiteKey = "";
         public static string abdsScanId = "";
