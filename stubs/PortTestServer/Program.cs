@@ -71,28 +71,13 @@ namespace PortTestServer
             }
         }
 
-        /// <summary>
-        /// Sends "ack", ends the sending side, then reads what the client still sends (for at most
-        /// a second) before closing, so that the client sees the answer and a plain end of stream.
-        /// </summary>
         private static async Task AnswerTcp(Socket client)
         {
             try
             {
                 await client.SendAsync(Ack, SocketFlags.None);
-                client.Shutdown(SocketShutdown.Send);
-                byte[] buffer = new byte[512];
-                Task timeout = Task.Delay(1000);
-                while (true)
-                {
-                    Task<int> read = client.ReceiveAsync(buffer, SocketFlags.None);
-                    if (await Task.WhenAny(read, timeout) == timeout || await read == 0)
-                    {
-                        break;
-                    }
-                }
             }
-            catch (Exception)
+            catch (SocketException)
             {
                 // the client went away first
             }

@@ -33,10 +33,6 @@ namespace System.Diagnostics.Eventing.Reader
 
     public class EventLogException : Exception
     {
-        public EventLogException()
-        {
-        }
-
         public EventLogException(string message) : base(message)
         {
         }
@@ -66,15 +62,12 @@ namespace System.Diagnostics.Eventing.Reader
         public EventLogQuery(string path, PathType pathType, string query)
         {
             Path = path;
-            PathType = pathType;
             Query = query;
         }
 
         public EventLogSession Session { get; set; }
 
         internal string Path { get; }
-
-        internal PathType PathType { get; }
 
         internal string Query { get; }
     }
@@ -90,7 +83,7 @@ namespace System.Diagnostics.Eventing.Reader
         /// </summary>
         public EventLogReader(EventLogQuery eventQuery)
         {
-            string file = eventQuery.PathType == PathType.FilePath ? eventQuery.Path : HostDir.Get("eventlogs", eventQuery.Path + ".xml");
+            string file = HostDir.Get("eventlogs", eventQuery.Path + ".xml");
             if (file == null || !File.Exists(file))
             {
                 throw new EventLogException("The specified channel could not be found: " + eventQuery.Path);
