@@ -2,7 +2,8 @@
  * The command-line collector's modes, each run as its own process (PoliciesDetection.GetData runs
  * once per process) on the Windows host stand-ins: stubs/bin on PATH, WINDOWS_HOST_DIR at a copy
  * of stubs/host whose event log the tests write with times relative to now, and the port test
- * server answering the default ports on 127.0.0.1. Then the outbound port test's rules, in process.
+ * server answering the default ports on 127.0.0.1. Then, in process, the outbound port test's rules
+ * and the scanner run.
  */
 using System;
 using System.Collections.Generic;
@@ -243,6 +244,48 @@ namespace Tests
                 .ToDictionary(e => e.GetAttribute("number") + "/" + e.GetAttribute("protocol"), e => e.InnerText);
             Assert.Equal(new Dictionary<string, string> { ["47101/TCP"] = "True", ["47102/UDP"] = "True", ["47103/TCP"] = "False", ["47104/UDP"] = "False", ["0/"] = "False" }, results);
             Assert.Contains("PORT CHECK (47105): System.IndexOutOfRangeException", File.ReadAllText(Path.Combine(DataCollection.workdir, "outboundPorts.log")));
+        }
+
+        [Fact]
+        public void ACancelledWorkerStillSignalsThatItIsDone()
+        {
+            PortCheckThread worker = new PortCheckThread(0);
+            DataCollection.cancelCollection = true;
+            try
+            {
+                worker.StartThread();
+            }
+            finally
+            {
+                DataCollection.cancelCollection = false;
+            }
+
+            Assert.True(worker.DoneEvent.WaitOne(0));
+        }
+    }
+
+    [Collection("collector")]
+    public class ScannerTests
+    {
+        [Fact]
+        public async System.Threading.Tasks.Task AScannerThatWritesMuchToStandardErrorRunsToItsEnd()
+        {
+            string dir = CollectorFixture.NewFolder();
+            DataCollection.workdir = dir;
+            DataCollection.cwd = Path.Combine(dir, "tool");
+            DataCollection.abdsSiteKey = "KEY1";
+            DataCollection.abdsScanId = "SCAN1";
+            // The scanner is looked for at cwd + "\huntressscan.exe", which is one file name here.
+            string exe = DataCollection.cwd + "\\huntressscan.exe";
+            File.WriteAllText(exe, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' e >&2\necho \"scanned $1 $2\"\n");
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+            System.Threading.Tasks.Task run = System.Threading.Tasks.Task.Run(AbdsUtil.GetData);
+            Assert.Same(run, await System.Threading.Tasks.Task.WhenAny(run, System.Threading.Tasks.Task.Delay(60000)));
+
+            string log = File.ReadAllText(Path.Combine(dir, "abds.log"));
+            Assert.Contains("StdOut: scanned KEY1 SCAN1", log);
+            Assert.Contains("StdErr: " + new string('e', 200000), log);
         }
     }
 }

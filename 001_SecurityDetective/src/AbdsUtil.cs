@@ -69,9 +69,11 @@ namespace SecurityDetective
                 log.Write("Waiting on process to finish...");
 
                 // ReadToEnd returns only when the process closes standard output, either on normal
-                // exit or after OnTimedEvent kills it. Standard error is read only after that.
+                // exit or after OnTimedEvent kills it. Standard error is read at the same time, so
+                // that a full error pipe cannot stall the scanner while standard output is read.
+                System.Threading.Tasks.Task<string> stderrRead = p.StandardError.ReadToEndAsync();
                 string stdout = p.StandardOutput.ReadToEnd().Trim();
-                string stderr = p.StandardError.ReadToEnd().Trim();
+                string stderr = stderrRead.Result.Trim();
 
                 // Disabling the timer once the reads finish stops a late kill after the process
                 // has already ended.
@@ -92,10 +94,11 @@ namespace SecurityDetective
             {
                 log.Write(e.ToString());
             }
-            // Closing the log is attempted after both the normal path and the exception path, and
-            // any failure while closing is ignored.
+            // Releasing the process and closing the log are attempted after both the normal path and
+            // the exception path, and any failure while closing is ignored.
             try
             {
+                p?.Dispose();
                 log.Close();
             }
             catch

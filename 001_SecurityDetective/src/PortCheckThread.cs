@@ -37,7 +37,7 @@ namespace SecurityDetective
                 // Stop work if the collection was cancelled
                 if (DataCollection.cancelCollection)
                 {
-                    return;
+                    break;
                 }
 
                 // Get next port to check
@@ -63,7 +63,7 @@ namespace SecurityDetective
                 }
                 else
                 {
-                    if (DataCollection.cancelCollection) return;
+                    if (DataCollection.cancelCollection) break;
                     // Pause of 250 ms between ports.
                     Thread.Sleep(250);
                 }
