@@ -243,15 +243,15 @@ namespace SecurityDetective
                 ddcpOutput = GetGpoViaWsfScript("Default Domain Controllers Policy");
             }
 
+            // Get pids for processes named "mmc" before we start the secpol process (so we can compare after)
+            List<int> pidsBefore = MyUtility.GetPidsByProcessByName("mmc");
+
             // The MMC automation calls can hang, so local policies are read on their own thread
             // and the loop below bounds the wait. The background flag keeps a stuck thread from
             // holding the process open.
             Thread t = new Thread(GetLocalPolicies);
             t.IsBackground = true;
             t.Start();
-
-            // Get pids for processes named "mmc" before we start the secpol process (so we can compare after)
-            List<int> pidsBefore = MyUtility.GetPidsByProcessByName("mmc");
 
             // _complete becomes true only when GetLocalPolicies signals the event.
             bool _complete = false;
@@ -340,8 +340,8 @@ namespace SecurityDetective
 
                 log.Write("Running getPolicies...", 0, true, true);
 
-                // The current directory is passed as the batch file's only argument.
-                output = RunCommand("getPolicies.bat", System.Environment.CurrentDirectory, timeout, ref stdErr);
+                // The current directory is passed, quoted, as the batch file's only argument.
+                output = RunCommand("getPolicies.bat", "\"" + System.Environment.CurrentDirectory + "\"", timeout, ref stdErr);
                 if (_timedOut) log.Write("Timed out running getPolicies.", 0, true, true);
                 // Any text on standard error is treated as failure and logged, and both report
                 // fields are then left as they were.
@@ -376,6 +376,7 @@ namespace SecurityDetective
             {
                 // Reset on every call so that _timedOut describes only this command.
                 _timedOut = false;
+                _timer.Elapsed -= new System.Timers.ElapsedEventHandler(OnTimedEvent);
                 _timer.Elapsed += new System.Timers.ElapsedEventHandler(OnTimedEvent);
                 _timer.Interval = timeoutMs;
                 // The timer is armed before the process starts, so the timeout also covers
@@ -396,9 +397,11 @@ namespace SecurityDetective
                 p.Start();
 
                 // ReadToEnd blocks until the process closes its output, so this read is what waits
-                // for the command to finish; a kill by the timer also ends the read.
+                // for the command to finish; a kill by the timer also ends the read. Standard error
+                // is read at the same time, so that a full error pipe cannot stall the command.
+                System.Threading.Tasks.Task<string> stdErrRead = p.StandardError.ReadToEndAsync();
                 retVal = p.StandardOutput.ReadToEnd().Trim();
-                stdErr = p.StandardError.ReadToEnd().Trim();
+                stdErr = stdErrRead.Result.Trim();
 
                // Disarming here stops this command's timer from firing later; if it already fired,
                // _timedOut is set.
