@@ -128,6 +128,8 @@ namespace SecurityDetective
                     // Setup reports failure only when the blank template cannot be copied or the
                     // new file cannot be opened.
                     log.Write("FAILED TO SETUP LOGIN DATABASE!.");
+                    sqlOutput.CloseLog();
+                    log.Close();
                     return;
                 }
 
@@ -146,6 +148,8 @@ namespace SecurityDetective
                 // GetLoginEvents catches only EventLogException, so other failures, such as
                 // database errors, end up here.
                 log.Write("EXCEPTION: " + e.ToString());
+                sqlOutput.CloseLog();
+                log.Close();
             }
         }
 
@@ -267,7 +271,7 @@ namespace SecurityDetective
                 log.Write("Querying event log (this can take a while)...");
                 // Reading the Security channel needs sufficient rights. Access and query errors
                 // surface as EventLogException, which the catch below handles.
-                EventLogReader logReader = new EventLogReader(query);
+                using EventLogReader logReader = new EventLogReader(query);
                 // open the sqlite database
                 SQLiteDatabase db = new SQLiteDatabase(sqlOutput.connectionString);
                 db.Open();
@@ -300,6 +304,10 @@ namespace SecurityDetective
                 // Only EventLogException is handled here. Anything else goes up to GetData,
                 // skipping the timing lines below.
                 log.Write("EXCEPTION: " + ele.Message);
+            }
+            finally
+            {
+                els.Dispose();
             }
             sw.Stop();
             log.Write("Time: " + sw.Elapsed);
@@ -388,6 +396,7 @@ namespace SecurityDetective
 
                 }
                 catch { }
+                eventInstance.Dispose();
             }
             // whatever number of events we can't read, just continue on.
             log.Write("Total Events in Log: " + count.ToString());
