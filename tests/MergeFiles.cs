@@ -20,6 +20,8 @@ namespace Tests.Merge
         // One computer PC1, with two rows or more in each secondary table and parent/child tables.
         public const string WindowsCdfSql = @"
 CREATE TABLE computers (id INTEGER PRIMARY KEY, name TEXT, installDate TEXT, localDomain TEXT, serviceTag TEXT, os TEXT, lastLogon TEXT);
+CREATE TABLE collectionDetails (id INTEGER PRIMARY KEY, property TEXT, value TEXT);
+INSERT INTO collectionDetails (property, value) VALUES ('runDate', '" + RunDate + @"');
 CREATE TABLE scanStats (id INTEGER PRIMARY KEY, guid TEXT, property TEXT, value TEXT);
 INSERT INTO scanStats VALUES (1, 'g1', 'scanType', 'cdf'), (2, 'g1', 'elapsedSeconds', '9');
 CREATE TABLE listeningPortsLocal (id INTEGER PRIMARY KEY, computerId INTEGER, port TEXT, protocol TEXT);
@@ -66,7 +68,7 @@ INSERT INTO sharesTrustees VALUES (1, 1, 'Everyone', 'Read'), (2, 1, 'Admins', '
 ""panScanFiles"": [{""filename"": ""cards.txt"", ""panEntries"": [{""cardType"": ""VISA""}, {""cardType"": ""MC""}]}]}";
 
         public const string MacJson = @"{""fileVaultStatus"": ""on"",
-""software"": {""computerName"": ""mac1"", ""kernelVersion"": ""Darwin 24.1.0""},
+""software"": {""computerName"": ""mac1"", ""kernelVersion"": ""Darwin 24.1.0"", ""systemVersion"": ""macOS 15.1""},
 ""hardware"": {""modelName"": ""MacBook Air"", ""memory"": ""16 GB""},
 ""networkList"": [{""ipV4Addresses"": ""192.0.2.41""}, {""ipV4Addresses"": ""192.0.2.42""}],
 ""appList"": [{""name"": ""Safari"", ""version"": ""18.1""}, {""name"": ""Mail"", ""version"": ""16.0""}]}";

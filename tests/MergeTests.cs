@@ -71,7 +71,7 @@ namespace Tests.Merge
         {
             Assert.Equal("", new MergeWorker(_ndf, MacParser.Parse(MergeFiles.MacJson), "CORP", Log).DoWork());
 
-            Assert.Equal("mac1|Darwin 24.1.0|192.0.2.41, 192.0.2.42|16384|" + MergeFiles.RunDate,
+            Assert.Equal("mac1|macOS 15.1|192.0.2.41, 192.0.2.42|16384|" + MergeFiles.RunDate,
                 Q("select name || '|' || os || '|' || ipAddresses || '|' || ram || '|' || lastLogon from computers"));
             Assert.Equal("Safari,Mail", Q("select group_concat(name) from macOsApps where computerId = 1"));
             Assert.Equal("FileVault", Q("select encryptionType from encryptionDetected where computerId = 1"));
@@ -92,7 +92,7 @@ namespace Tests.Merge
         [Theory]
         [InlineData("windows", "Windows 11", "listeningPortsLocal")]
         [InlineData("linux", "Ubuntu 24.04", "linuxPackages")]
-        [InlineData("mac", "Darwin 24.1.0", "macOsApps")]
+        [InlineData("mac", "macOS 15.1", "macOsApps")]
         public void MergeCdfForExistingComputer_UpdatesThatComputerFromEachKindOfCdf(string kind, string os, string table)
         {
             MergeFiles.Exec(_ndf, "INSERT INTO computers (id, domainId, name) VALUES (7, -1, 'EXISTING')");
@@ -103,7 +103,7 @@ namespace Tests.Merge
 
             Assert.Equal("", new MergeWorker(_ndf).MergeCdfForExistingComputer(cdf, 7, mergeFolder, "", "CORP"));
 
-            Assert.Equal("1|" + os, Q("select count(*) || '|' || max(os) from computers where id = 7"));
+            Assert.Equal("1|" + os + "|" + MergeFiles.RunDate, Q("select count(*) || '|' || max(os) || '|' || max(lastLogon) from computers where id = 7"));
             Assert.Equal("2", Q($"select count(*) from {table} where computerId = 7"));
         }
 

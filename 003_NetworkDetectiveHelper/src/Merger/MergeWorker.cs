@@ -157,6 +157,7 @@ namespace NetworkDetectiveHelper.Merger
                         string json = MergeEngine.DecodeCdfForLinuxAndMac(cdfPath, ref isMac);
                         if (json != "")
                         {
+                            _ndfDb.GetStringFromDatabase("collectionDetails", "value", "property = 'runDate'", ref _runDate);
                             if (isMac)
                             {
                                 WriteLog($"{DateTime.Now}: CDF Type: MacOS");
@@ -438,14 +439,13 @@ namespace NetworkDetectiveHelper.Merger
             }
             catch (Exception e)
             {
-                File.WriteAllText(_logFile, e.ToString());
+                WriteLog(e.ToString());
+                return e.Message;
             }
             finally
             {
                 _cdfDb.Close();
             }
-            WriteLog("Merge completed.");
-            return "Merge completed.";
         }
 
 
@@ -527,7 +527,11 @@ namespace NetworkDetectiveHelper.Merger
                         }
                     }
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    WriteLog("Failed to update computer tables. " + e.Message);
+                    throw;
+                }
                 _ndfDb.CommitTransaction(transaction);
             }
 
@@ -623,8 +627,10 @@ namespace NetworkDetectiveHelper.Merger
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                WriteLog("Failed to merge RSOP tables. " + e.Message);
+                throw;
             }
         }
 
@@ -1479,7 +1485,7 @@ namespace NetworkDetectiveHelper.Merger
                     err = _ndfDb.ExecuteNonQuery($"update computers set hipaarun = 'False' where id = {computerId}", ref rowsAffected);
                     err = _ndfDb.ExecuteNonQuery($"update computers set localDomain = '{SqlReady(_macComputer.resolvConf.domain)}' where id = {computerId}", ref rowsAffected);
                     err = _ndfDb.ExecuteNonQuery($"update computers set osVersion = '{SqlReady(_macComputer.software.kernelVersion)}' where id = {computerId}", ref rowsAffected);
-                    err = _ndfDb.ExecuteNonQuery($"update computers set os = '{SqlReady(_macComputer.software.kernelVersion)}' where id = {computerId}", ref rowsAffected);
+                    err = _ndfDb.ExecuteNonQuery($"update computers set os = '{SqlReady(_macComputer.software.systemVersion)}' where id = {computerId}", ref rowsAffected);
                     err = _ndfDb.ExecuteNonQuery($"update computers set caption = '{SqlReady(_macComputer.software.systemVersion)}' where id = {computerId}", ref rowsAffected);
 
                     err = _ndfDb.ExecuteNonQuery($"update computers set osArchitecture = '{SqlReady(_macComputer.osArchitecture)}' where id = {computerId}", ref rowsAffected);
