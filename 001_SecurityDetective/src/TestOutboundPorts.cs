@@ -51,8 +51,8 @@ namespace SecurityDetective
                 pct.mtThread.Start();
                 threads.Add(pct);
             }
-            // A thread that was cancelled returns without signalling, so the cancel flag is
-            // checked between waits.
+            // A cancelled thread signals once its current check ends; the cancel flag is checked
+            // between waits so that a cancel does not wait for that check.
             foreach (PortCheckThread pct in threads)
             {
                 while (!pct.DoneEvent.WaitOne(250) && !DataCollection.cancelCollection) { }
