@@ -129,7 +129,7 @@ namespace SecurityDetective
                     {
                         if (gpo.DisplayName == "Default Domain Policy")
                         {
-                            RegistryPolicy registry = gpo.Computer.Policy.GetRegistry(true);
+                            gpo.Computer.Policy.GetRegistry(true);
 
                             ddpOutput = gpo.GenerateReport(ReportType.Html);
                             // Keeps only the report text after the summary class attribute and
@@ -139,7 +139,7 @@ namespace SecurityDetective
                         }
                         else if (gpo.DisplayName == "Default Domain Controllers Policy")
                         {
-                            RegistryPolicy registry = gpo.Computer.Policy.GetRegistry(true);
+                            gpo.Computer.Policy.GetRegistry(true);
 
                             ddcpOutput = gpo.GenerateReport(ReportType.Html);
                             ddcpOutput = MyUtility.GetStringAfter(ddcpOutput, "class=\"gposummary\">");
@@ -173,7 +173,7 @@ namespace SecurityDetective
                 // 300000 ms gives the script five minutes before the timer kills it.
                 int timeout = 300000;
                 string stdErr = "";
-                string output = RunCommand("cscript.exe", "/nologo GetReportsForGPO.wsf \"" + gpo + "\" \"" + DataCollection.cwd + "\"", timeout, ref stdErr);
+                RunCommand("cscript.exe", "/nologo GetReportsForGPO.wsf \"" + gpo + "\" \"" + DataCollection.cwd + "\"", timeout, ref stdErr);
 
                 // Success is judged only by whether the output file exists; neither the captured
                 // output nor stdErr is checked.
@@ -253,15 +253,15 @@ namespace SecurityDetective
             t.IsBackground = true;
             t.Start();
 
-            // _complete becomes true only when GetLocalPolicies signals the event.
-            bool _complete = false;
+            // complete becomes true only when GetLocalPolicies signals the event.
+            bool complete = false;
             DateTime start = DateTime.UtcNow;
 
-            while (!_complete && !DataCollection.cancelCollection)
+            while (!complete && !DataCollection.cancelCollection)
             {
                 // The wait runs in 250 ms slices, so cancellation and the two-minute limit are
                 // checked about four times a second.
-                _complete = _localPoliciesDoneEvent.WaitOne(250, false);
+                complete = _localPoliciesDoneEvent.WaitOne(250, false);
 
                 TimeSpan ts = DateTime.UtcNow.Subtract(start);
                 // After two minutes, the mmc processes that are new are found by removing the
@@ -324,7 +324,6 @@ namespace SecurityDetective
             {
                 int timeout = 300000;
                 string stdErr = "";
-                string output = "";
 
                 log = new Log(DataCollection.workdir, "securityDetectivePolicies", "log");
                 log.Open();
@@ -333,7 +332,7 @@ namespace SecurityDetective
                 log.Write("Running secedit...", 0, true, true);
 
                 // 300000 ms, or five minutes, is the limit for each command.
-                output = RunCommand("secedit.exe", "/export /cfg \"" + DataCollection.workdir + "\\secedit.txt\"", timeout, ref stdErr);
+                RunCommand("secedit.exe", "/export /cfg \"" + DataCollection.workdir + "\\secedit.txt\"", timeout, ref stdErr);
                 if (_timedOut) log.Write("Timed out running secedit.", 0, true, true);
                 if (stdErr == "") seceditOutput = SafeFileRead(DataCollection.workdir + "\\secedit.txt");
                 else log.Write(stdErr, 0, true, true);
@@ -341,7 +340,7 @@ namespace SecurityDetective
                 log.Write("Running getPolicies...", 0, true, true);
 
                 // The current directory is passed, quoted, as the batch file's only argument.
-                output = RunCommand("getPolicies.bat", "\"" + System.Environment.CurrentDirectory + "\"", timeout, ref stdErr);
+                RunCommand("getPolicies.bat", "\"" + System.Environment.CurrentDirectory + "\"", timeout, ref stdErr);
                 if (_timedOut) log.Write("Timed out running getPolicies.", 0, true, true);
                 // Any text on standard error is treated as failure and logged, and both report
                 // fields are then left as they were.
@@ -583,7 +582,7 @@ namespace SecurityDetective
             string output = "";
             try
             {
-                if (File.Exists((filename)))
+                if (File.Exists(filename))
                 {
                     output = File.ReadAllText(filename);
                 }
@@ -606,12 +605,11 @@ namespace SecurityDetective
         {
             int timeout = 300000;
             string stdErr = "";
-            string output = "";
             string filename = DataCollection.workdir + "\\secedit.txt";
 
             log.Write("Running secedit...", 0, true, true);
 
-            output = RunCommand("secedit.exe", "/export /cfg \"" + filename + "\"", timeout, ref stdErr);
+            RunCommand("secedit.exe", "/export /cfg \"" + filename + "\"", timeout, ref stdErr);
             if (_timedOut) log.Write("Timed out running secedit.", 0, true, true);
             if (stdErr == "") seceditOutput = SafeFileRead(filename);
             else log.Write(stdErr, 0, true, true);
@@ -627,19 +625,19 @@ namespace SecurityDetective
         {
             try
             {
-                string mmcProcessName = "secpol.msc";
+                string consoleFile = "secpol.msc";
                 // The snap-in must exist in the system directory, and checking first gives a
                 // readable message instead of a COM error.
-                if (!File.Exists(Environment.SystemDirectory + "\\" + mmcProcessName))
+                if (!File.Exists(Environment.SystemDirectory + "\\" + consoleFile))
                 {
-                    return mmcProcessName + " does not exist in the Windows system directory.";
+                    return consoleFile + " does not exist in the Windows system directory.";
                 }
 
                 // Get pids for processes named "mmc" before we start the secpol process (so we can compare after)
                 List<int> pidsBefore = MyUtility.GetPidsByProcessByName("mmc");
 
                 app = new ApplicationClass();
-                app.Load(mmcProcessName);
+                app.Load(consoleFile);
 
                 List<int> pidsAfter = MyUtility.GetPidsByProcessByName("mmc");
 
@@ -681,17 +679,17 @@ namespace SecurityDetective
 
             try
             {
-                ApplicationClass o = null;
+                ApplicationClass app = null;
                 // A non-empty err means either the console or its process was not obtained, so
                 // nothing can be navigated.
-                string err = GetAppAndProcess(ref o, ref process);
+                string err = GetAppAndProcess(ref app, ref process);
                 if (err != "")
                 {
                     log.Write(err, 0, true, true);
                     DataCollection.SafeSet(_localPoliciesDoneEvent);
                     return;
                 }
-                Document document = o.Document;
+                Document document = app.Document;
                 document.Mode = DocumentMode.DocumentMode_User_SDI;
 
                 ScopeNamespace scope = document.ScopeNamespace;
@@ -769,7 +767,7 @@ namespace SecurityDetective
                 SetActiveViewWithTimeout(parentView, rootNode, process);
                 // Quit closes the console. The kill below also runs when an exception skipped this
                 // line.
-                o.Quit();
+                app.Quit();
             }
             catch(Exception ex) 
             {
@@ -799,7 +797,6 @@ namespace SecurityDetective
             {
                 ScopeNamespace scope = doc.ScopeNamespace;
                 View initialView = GetNewestView(doc);
-                Node initialNode = initialView.ActiveScopeNode;
                 Node nextNode = initialView.ActiveScopeNode;
                 try
                 {
@@ -945,12 +942,11 @@ namespace SecurityDetective
         {
             int timeout = 300000;
             string stdErr = "";
-            string output = "";
             string filename = DataCollection.workdir + "\\auditpol.txt";
 
             log.Write("Running auditpol...", 0, true, true);
 
-            output = RunCommand("auditpol.exe", "/backup /file:\"" + filename + "\"", timeout, ref stdErr);
+            RunCommand("auditpol.exe", "/backup /file:\"" + filename + "\"", timeout, ref stdErr);
             if (_timedOut)
             {
                 log.Write("Timed out running auditpol.", 0, true, true);
