@@ -18,16 +18,16 @@ namespace NetworkDetectiveCmdline {
             // detector mode runs.
             if (MyUtility.ArgHave(args, "-getupdates")) {
                 CollectionManager.StartGetWindowsUpdates();
-            } //( Run the Windows Updates collection and exit if -getupdates option is included in the commandline.
+            } // Run the Windows Updates collection and exit if -getupdates option is included in the commandline.
             else if (MyUtility.ArgHave(args, "-detector")) {
                 CollectionManager.StartCollectionsFromCmdLineForDetector(args);
-            } //( This is the alternate call for a 'Detector' install.
+            } // This is the alternate call for a 'Detector' install.
             else if (MyUtility.ArgHave(args, "-pushtool")) {
                 CollectionManager.StartCollectionsFromCmdLineForSpecialCase(args, "pushtool");
-            } //( This is the push tool run.
+            } // This is the push tool run.
             else if (MyUtility.ArgHave(args, "-rdc")) {
                 CollectionManager.StartCollectionsFromCmdLineForSpecialCase(args, "rdc");
-            } //( This is the pull from remote desktop case.
+            } // This is the pull from remote desktop case.
             else {
                 CollectionManager.StartCollectionsFromCmdLine(args, false, false);
             }

@@ -45,7 +45,7 @@ namespace SecurityDetective
 				parentNode.AppendChild(internetNode);
 				XmlElement tmpNode1 = xmlDoc.CreateElement("isConnected");
 				internetNode.AppendChild(tmpNode1);
-				XmlText tmpText1 = xmlDoc.CreateTextNode(isConnected.ToString() ?? "");
+				XmlText tmpText1 = xmlDoc.CreateTextNode(isConnected.ToString());
 				tmpNode1.AppendChild(tmpText1);
 				tmpNode1 = xmlDoc.CreateElement("connectionFlags");
 				internetNode.AppendChild(tmpNode1);

@@ -95,7 +95,6 @@ namespace SecurityDetective
                 // entry without a slash throws on tok[1], and the catch logs it.
                 string[] tok = _portToCheck.Replace(" ", string.Empty).Split(new char[] { '/' });
                 protocol = tok[1];
-                port = 0;
                 // A port number that does not parse leaves port at 0.
                 int.TryParse(tok[0], out port);
                 // Lets me cancel a task in progress
