@@ -1,9 +1,9 @@
 /*
- * The merge library's jobs through MergeWorker (6: a Windows CDF database, 7: a Linux computer,
- * 8: a macOS computer, 9: MergeCdfForExistingComputer with each kind of CDF file, 10:
- * CreateDomainIfNeeded), then the rules they rest on: how an existing computer is matched, a
- * secondary table the NDF lacks, child rows re-keyed to the NDF's ids, the last logon from the run
- * date, and a file that is no CDF.
+ * The merge library's public calls through MergeWorker (a Windows CDF database, a Linux computer, a
+ * macOS computer, MergeCdfForExistingComputer with each kind of CDF file, CreateDomainIfNeeded),
+ * then the rules they rest on: how an existing computer is matched, a secondary table the NDF
+ * lacks, child rows re-keyed to the NDF's ids, the last logon from the run date, and a file that is
+ * no CDF.
  */
 using System;
 using System.IO;

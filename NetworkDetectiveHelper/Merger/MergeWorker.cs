@@ -725,9 +725,7 @@ namespace NetworkDetectiveHelper.Merger
                             fields.Add("createdTime", SqliteHelper.GetStringFromDataRow(row, "createdTime", true));
                             fields.Add("modifiedTime", SqliteHelper.GetStringFromDataRow(row, "modifiedTime", true));
                             _ndfDb.InsertRow("panFiles", fields, cmd);
-                            int id = 0;
-                            _ndfDb.GetLastInsertedRowId(ref id);
-                            ndfPanFileId = id;
+                            _ndfDb.GetLastInsertedRowId(ref ndfPanFileId);
 
                             DataTable dt2 = new DataTable();
                             _cdfDb.GetDataTable($"select * from panEntries where panFileId = {cdfPanFileId}", ref dt2);
@@ -824,9 +822,7 @@ namespace NetworkDetectiveHelper.Merger
                     fields.Add("exePath", SqliteHelper.GetStringFromDataRow(row, "exePath", true));
                     _ndfDb.InsertRow(productTable, fields, ref ndfProductId);
 
-                    int id = 0;
-                    _ndfDb.GetLastInsertedRowId(ref id);
-                    ndfProductId = id;
+                    _ndfDb.GetLastInsertedRowId(ref ndfProductId);
 
                     DataTable dt2 = new DataTable();
                     _cdfDb.GetDataTable($"select * from {kvpsTable} where productId = {cdfProductId}", ref dt2);
@@ -1018,9 +1014,9 @@ namespace NetworkDetectiveHelper.Merger
                 string err = _ndfDb.ExecuteNonQuery($"delete from {tableName} where computerId = {computerId}", ref rowsAffected);
 
 
-                DataTable dtchassis = new DataTable();
-                _cdfDb.GetDataTable($"select * from {tableName}", ref dtchassis);
-                if (dtchassis.Rows.Count < 1) return;
+                DataTable dtCdfRows = new DataTable();
+                _cdfDb.GetDataTable($"select * from {tableName}", ref dtCdfRows);
+                if (dtCdfRows.Rows.Count < 1) return;
                 List<string> NdfColumnNames = _ndfDb.GetColumnNamesForTable(tableName);
 
                 // if table does not exist in ndf, create it based on cdf
@@ -1044,7 +1040,7 @@ namespace NetworkDetectiveHelper.Merger
                     {
                         // migrate the data
                         Dictionary<string, string> fields = new Dictionary<string, string>();
-                        foreach (DataRow rown in dtchassis.Rows)
+                        foreach (DataRow rown in dtCdfRows.Rows)
                         {
                             fields.Clear();
                             for (int count = 0; count < NdfColumnNames.Count; count++)
@@ -1504,11 +1500,11 @@ namespace NetworkDetectiveHelper.Merger
                     if (_macComputer.hardware.memory.Contains("GB"))
                     {
                         string mem = _macComputer.hardware.memory.Replace("GB", "").Trim();
-                        int masMem = 0;
-                        if (int.TryParse(mem, out masMem))
+                        int macMem = 0;
+                        if (int.TryParse(mem, out macMem))
                         {
-                            masMem *= 1024;
-                            err = _ndfDb.ExecuteNonQuery($"update computers set ram = '{masMem}' where id = {computerId}", ref rowsAffected);
+                            macMem *= 1024;
+                            err = _ndfDb.ExecuteNonQuery($"update computers set ram = '{macMem}' where id = {computerId}", ref rowsAffected);
                         }
                     }
 
